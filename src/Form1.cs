@@ -1,0 +1,6 @@
+public class Form1 : System.Windows.Forms.Form
+{
+    public Form1()
+    {
+    }
+}
