@@ -17,7 +17,7 @@ namespace LauncherGarraTix
         private string newsUrl;
         private string zipUrl;
 
-        private string localVersionFile = "versao.txt";
+        private string localVersionFile = Path.Combine(Application.StartupPath, "versao.txt");
         private string gameExeDx9 = "client dx9.exe";       // nome do jogo DX9
         private string gameExeOpengl = "client opengl.exe"; // nome do jogo OpenGL
 
@@ -329,7 +329,8 @@ namespace LauncherGarraTix
 
         private void StartGame(string exe)
         {
-            if (!File.Exists(exe))
+            string exePath = Path.Combine(Application.StartupPath, exe);
+            if (!File.Exists(exePath))
             {
                 MessageBox.Show($"Arquivo '{exe}' não encontrado!", "Erro", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
@@ -338,7 +339,7 @@ namespace LauncherGarraTix
             try
             {
                 // Inicia o jogo normalmente
-                Process.Start(exe);
+                Process.Start(exePath);
                 Application.Exit();  // Fecha o launcher logo após o jogo iniciar
             }
             catch (System.ComponentModel.Win32Exception ex)
@@ -349,7 +350,7 @@ namespace LauncherGarraTix
                     // Código 5 = Acesso Negado — tenta elevar privilégios
                     try
                     {
-                        ProcessStartInfo psi = new ProcessStartInfo(exe)
+                        ProcessStartInfo psi = new ProcessStartInfo(exePath)
                         {
                             UseShellExecute = true,
                             Verb = "runas"

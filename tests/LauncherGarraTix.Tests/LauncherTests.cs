@@ -15,7 +15,7 @@ using Xunit;
 
 namespace LauncherGarraTix.Tests
 {
-    // Cada teste roda o launcher como Main faz, numa pasta atual temporária, com o
+    // Cada teste roda o launcher como Main faz, numa pasta atual temporária que não é a do exe, com o
     // stand-in do servidor de atualização (stubs/update_server.py) alcançado por proxy.
     public class LauncherTests : IDisposable
     {
@@ -48,6 +48,8 @@ namespace LauncherGarraTix.Tests
         public void Dispose()
         {
             servidor?.Kill();
+            foreach (var arquivo in Clientes.Concat(new[] { "versao.txt", "jogo-iniciado.txt" }))
+                File.Delete(AoLado(arquivo));
             Environment.CurrentDirectory = Saida;
             Directory.Delete(pasta, true);
         }
@@ -128,6 +130,8 @@ namespace LauncherGarraTix.Tests
                 .Select(c => c is T t && (texto == null || t.Text == texto) ? t : Achar<T>(c, texto))
                 .FirstOrDefault(c => c != null);
 
+        static string AoLado(string arquivo) => Path.Combine(Application.StartupPath, arquivo);
+
         static string Noticias(Form1 launcher) => Achar<RichTextBox>(launcher).Text;
 
         static void Clicar(Form1 launcher, string botao) => Achar<Button>(launcher, botao).PerformClick();
@@ -193,14 +197,12 @@ namespace LauncherGarraTix.Tests
         [Fact]
         public void Atualizacao_AoAbrirBaixaEInstalaOsClientes()
         {
-            foreach (var exe in Clientes)
-                File.Delete(Path.Combine(Application.StartupPath, exe));
             Hospedar("1.2.0", "{}");
             string titulo = null;
             var mensagens = Rodar(1, DialogResult.OK, f => { /* ao abrir, atualiza sozinho */ }, f => titulo = f.Text);
             Assert.Equal("Atualização concluída com sucesso!", Assert.Single(mensagens));
             Assert.Equal("Baixando... 100%", titulo);
-            Assert.Equal("1.2.0", File.ReadAllText("versao.txt"));
+            Assert.Equal("1.2.0", File.ReadAllText(AoLado("versao.txt")));
             Assert.All(Clientes, exe => Assert.Equal(File.ReadAllBytes(Path.Combine(Saida, "Game.exe")),
                 File.ReadAllBytes(Path.Combine(Application.StartupPath, exe))));
             Assert.False(File.Exists(Path.Combine(Application.StartupPath, "update.zip")));
@@ -209,7 +211,7 @@ namespace LauncherGarraTix.Tests
         [Fact]
         public void Atualizacao_PeloBotaoDizQueEstaEmDiaOuPerguntaAntes()
         {
-            File.WriteAllText("versao.txt", "1.0.0");
+            File.WriteAllText(AoLado("versao.txt"), "1.0.0");
             Hospedar("1.0.0", "{}");
             var mensagens = Rodar(3, DialogResult.Yes,
                 f => Clicar(f, "Verificar Atualizações"),
@@ -220,7 +222,7 @@ namespace LauncherGarraTix.Tests
                 });
             Assert.Equal(new[] { "Seu jogo já está atualizado!", "Versão 1.1.0 disponível! Deseja atualizar agora?",
                 "Atualização concluída com sucesso!" }, mensagens);
-            Assert.Equal("1.1.0", File.ReadAllText("versao.txt"));
+            Assert.Equal("1.1.0", File.ReadAllText(AoLado("versao.txt")));
         }
 
         [Fact]
@@ -250,7 +252,7 @@ namespace LauncherGarraTix.Tests
         [Fact]
         public void Jogar_IniciaOClienteEFechaOLauncher()
         {
-            File.Copy(Path.Combine(Saida, "Game.exe"), "client dx9.exe");
+            File.Copy(Path.Combine(Saida, "Game.exe"), AoLado("client dx9.exe"));
             int abertas = -1;
             var mensagens = Rodar(0, DialogResult.OK, f =>
             {
@@ -259,9 +261,9 @@ namespace LauncherGarraTix.Tests
             });
             Assert.Empty(mensagens);
             Assert.Equal(0, abertas);
-            for (int i = 0; i < 100 && !File.Exists("jogo-iniciado.txt"); i++)
+            for (int i = 0; i < 100 && !File.Exists(AoLado("jogo-iniciado.txt")); i++)
                 Thread.Sleep(100);
-            Assert.Equal("client dx9", File.ReadAllText("jogo-iniciado.txt"));
+            Assert.Equal("client dx9", File.ReadAllText(AoLado("jogo-iniciado.txt")));
         }
 
         [Fact]
@@ -271,7 +273,7 @@ namespace LauncherGarraTix.Tests
                 f => Clicar(f, "Iniciar com OpenGL"),
                 f =>
                 {
-                    File.WriteAllText("client dx9.exe", "não é um executável");
+                    File.WriteAllText(AoLado("client dx9.exe"), "não é um executável");
                     Clicar(f, "Iniciar com DX9");
                 });
             Assert.Equal("Arquivo 'client opengl.exe' não encontrado!", mensagens[0]);
