@@ -229,6 +229,7 @@ namespace LauncherGarraTix
         {
             try
             {
+                btnUpdate.Enabled = false;
                 using (WebClient wc = new WebClient())
                 {
                     string latestVersion = (await wc.DownloadStringTaskAsync(versionUrl)).Trim();
@@ -264,6 +265,10 @@ namespace LauncherGarraTix
             {
                 if (!silent)
                     MessageBox.Show("Erro ao verificar atualizações: " + ex.Message);
+            }
+            finally
+            {
+                btnUpdate.Enabled = true;
             }
         }
 

@@ -80,8 +80,8 @@ namespace LauncherGarraTix.Tests
         }
 
         // Roda Main no thread de interface. Um Timer nesse thread lê e responde as MessageBoxes
-        // (sob Mono, Forms em Application.OpenForms); com as notícias carregadas, faz a ação i
-        // quando já vieram i mensagens, e fecha o launcher quando todas foram feitas e vieram
+        // (sob Mono, Forms em Application.OpenForms); com as notícias carregadas e o botão de
+        // atualização livre, faz a ação i quando já vieram i mensagens, e fecha o launcher quando todas foram feitas e vieram
         // 'esperadas' mensagens. Depois de 20 s, fecha com a mensagem "tempo esgotado".
         static List<string> Rodar(int esperadas, DialogResult resposta, params Action<Form1>[] acoes)
         {
@@ -110,7 +110,7 @@ namespace LauncherGarraTix.Tests
                         mensagens.Add("tempo esgotado");
                         launcher.Close();
                     }
-                    else if (Noticias(launcher) == "")
+                    else if (Noticias(launcher) == "" || !Achar<Button>(launcher, "Verificar Atualizações").Enabled)
                         return;
                     else if (feitas < acoes.Length && mensagens.Count >= feitas)
                         launcher.BeginInvoke(acoes[feitas++], launcher);
