@@ -201,7 +201,7 @@ namespace LauncherGarraTix
                             item.bold ? FontStyle.Bold : FontStyle.Regular);
 
                         newsBox.AppendText(item.title + "\n");
-                        newsBox.AppendText(new string('═', item.title.Length) + "\n\n");
+                        newsBox.AppendText(new string('═', item.title?.Length ?? 0) + "\n\n");
 
                         newsBox.SelectionColor = Color.Black;
                         newsBox.SelectionFont = new Font(newsBox.Font, FontStyle.Regular);
