@@ -81,8 +81,9 @@ namespace LauncherGarraTix.Tests
 
         // Roda Main no thread de interface. Um Timer nesse thread lê e responde as MessageBoxes
         // (sob Mono, Forms em Application.OpenForms); com as notícias carregadas e o botão de
-        // atualização livre, faz a ação i quando já vieram i mensagens, e fecha o launcher quando todas foram feitas e vieram
-        // 'esperadas' mensagens. Depois de 20 s, fecha com a mensagem "tempo esgotado".
+        // atualização livre, faz a ação i quando já vieram i mensagens, e fecha o launcher quando
+        // todas foram feitas e vieram 'esperadas' mensagens. Depois de 20 s, fecha com a mensagem
+        // "tempo esgotado".
         static List<string> Rodar(int esperadas, DialogResult resposta, params Action<Form1>[] acoes)
         {
             var mensagens = new List<string>();
@@ -139,8 +140,7 @@ namespace LauncherGarraTix.Tests
         [Fact]
         public void Inicio_AbreAJanelaESemHostMostraOsErros()
         {
-            string titulo = null, noticias = null, fundo = Path.Combine(Application.StartupPath, "fundo.png"),
-                icone = Path.Combine(Application.StartupPath, "icone.ico");
+            string titulo = null, noticias = null, fundo = AoLado("fundo.png"), icone = AoLado("icone.ico");
             bool completa = false;
             using (var imagem = new Bitmap(24, 24))
             using (var arquivo = File.Create(icone))
@@ -204,8 +204,8 @@ namespace LauncherGarraTix.Tests
             Assert.Equal("Baixando... 100%", titulo);
             Assert.Equal("1.2.0", File.ReadAllText(AoLado("versao.txt")));
             Assert.All(Clientes, exe => Assert.Equal(File.ReadAllBytes(Path.Combine(Saida, "Game.exe")),
-                File.ReadAllBytes(Path.Combine(Application.StartupPath, exe))));
-            Assert.False(File.Exists(Path.Combine(Application.StartupPath, "update.zip")));
+                File.ReadAllBytes(AoLado(exe))));
+            Assert.False(File.Exists(AoLado("update.zip")));
         }
 
         [Fact]
@@ -229,8 +229,8 @@ namespace LauncherGarraTix.Tests
         public void Atualizacao_IgnoraEntradasForaDaPasta()
         {
             Hospedar("1.0.0", "{}");
-            string zip = Path.Combine(host, "2.zip"), dentro = Path.Combine(Application.StartupPath, "dentro.txt"),
-                fora = Path.GetFullPath(Path.Combine(Application.StartupPath, "../fora.txt"));
+            string zip = Path.Combine(host, "2.zip"), dentro = AoLado("dentro.txt"),
+                fora = Path.GetFullPath(AoLado("../fora.txt"));
             File.Delete(zip);
             using (var arquivo = ZipFile.Open(zip, ZipArchiveMode.Create))
                 foreach (var nome in new[] { "../fora.txt", "dentro.txt" })
