@@ -34,8 +34,7 @@ namespace LauncherGarraTix
 
         public Form1()
         {
-
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             // CONFIGURAÇÃO DA JANELA
             this.Text = "Extreme Launcher";
             this.Width = 600;
