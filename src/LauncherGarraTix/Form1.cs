@@ -207,8 +207,8 @@ namespace LauncherGarraTix
 
                         if (item.items != null)
                         {
-                            foreach (string i in item.items)
-                                newsBox.AppendText("• " + i + "\n");
+                            foreach (string text in item.items)
+                                newsBox.AppendText("• " + text + "\n");
                         }
                         newsBox.AppendText("\n");
                     }
