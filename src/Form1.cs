@@ -1,6 +1,0 @@
-public class Form1 : System.Windows.Forms.Form
-{
-    public Form1()
-    {
-    }
-}
